@@ -1,0 +1,13 @@
+// Stand-in for the game client: records its arguments in its working directory and exits.
+using System.IO;
+
+namespace MelveNia
+{
+    internal static class Game
+    {
+        private static void Main(string[] args)
+        {
+            File.AppendAllText("game-args.txt", string.Join(" ", args) + "\n");
+        }
+    }
+}
