@@ -3,7 +3,6 @@ using System.IO;
 
 namespace MelveNia
 {
-    // metin2.cfg: "KEY<whitespace>VALUE" a line; lines that nothing sets keep their text and order.
     internal class GameConfig
     {
         private readonly string path;

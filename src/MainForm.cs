@@ -1,8 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Drawing.Text;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
@@ -12,13 +9,11 @@ namespace MelveNia
     internal class MainForm : Form
     {
         private static readonly string[] Labels = { "OYNA", "AYARLAR", "WEB SİTESİ" };
-        private static readonly Rectangle[] Buttons = { new Rectangle(30, 310, 220, 48), new Rectangle(270, 310, 160, 48), new Rectangle(450, 310, 160, 48) };
         private readonly string dir;
         private readonly Updater u;
         private readonly Font title = new Font(PickSerif(), 28, FontStyle.Bold);
-        private readonly Font text = new Font(FontFamily.GenericSansSerif, 10);
         private Manifest m;
-        private string state = "check", status = "Sunucuya bağlanılıyor...", version = "-";
+        private string state = "check", status = "Bağlanılıyor...", version = "-";
         private long done, total;
 
         public MainForm(string dir, Updater u)
@@ -30,15 +25,14 @@ namespace MelveNia
             MaximizeBox = false;
             ClientSize = new Size(640, 380);
             DoubleBuffered = true;
+            Font = new Font(FontFamily.GenericSansSerif, 10);
             u.Progress = delegate(long d, long t) { done = d; total = t; Redraw(); };
         }
 
         public static string PickSerif()
         {
-            using (InstalledFontCollection fonts = new InstalledFontCollection())
-                foreach (string name in new string[] { "Georgia", "Times New Roman", "DejaVu Serif" })
-                    foreach (FontFamily f in fonts.Families)
-                        if (f.Name == name) return name;
+            foreach (string name in new string[] { "Georgia", "Times New Roman", "DejaVu Serif" })
+                if (Array.Exists(FontFamily.Families, delegate(FontFamily f) { return f.Name == name; })) return name;
             return FontFamily.GenericSerif.Name;
         }
 
@@ -47,28 +41,23 @@ namespace MelveNia
             version = "1.0";
             total = 157286400;
             done = s == "check" ? 0 : s == "download" ? total / 3 : total;
-            Set(s, s == "download" ? "Dosyalar indiriliyor..." : s == "ready" ? "Hoş geldiniz!" : s == "error" ? "Hata: sunucuya bağlanılamadı" : status);
+            Set(s, s == "download" ? "Dosyalar indiriliyor..." : s == "ready" ? "Hoş geldiniz!" : s == "error" ? "Hata: bağlantı yok" : status);
         }
 
         public void PaintAll(Graphics g)
         {
-            g.SmoothingMode = SmoothingMode.AntiAlias;
-            using (LinearGradientBrush bg = new LinearGradientBrush(ClientRectangle, Color.FromArgb(40, 24, 16), Color.Black, 90f))
-                g.FillRectangle(bg, ClientRectangle);
-            g.DrawString(Cfg.Name, title, Brushes.Goldenrod, 28, 30);
-            g.DrawString("v" + Cfg.Version, text, Brushes.Gray, 32, 80);
-            g.DrawString("Sürüm: " + version, text, Brushes.Silver, 32, 200);
-            g.DrawString(status, text, state == "error" ? Brushes.OrangeRed : Brushes.White, 32, 226);
+            g.Clear(Color.FromArgb(32, 20, 14));
+            g.DrawString(Cfg.Name + " v" + Cfg.Version, title, Brushes.Goldenrod, 28, 30);
+            g.DrawString("Sürüm: " + version, Font, Brushes.Silver, 32, 200);
+            g.DrawString(status, Font, state == "error" ? Brushes.OrangeRed : Brushes.White, 32, 226);
             g.FillRectangle(Brushes.DimGray, 30, 260, 580, 16);
             if (total > 0) g.FillRectangle(Brushes.DarkGoldenrod, 30, 260, 580 * done / total, 16);
-            g.DrawString(Updater.Mb(done) + " / " + Updater.Mb(total), text, Brushes.Silver, 30, 282);
-            StringFormat center = new StringFormat();
-            center.Alignment = center.LineAlignment = StringAlignment.Center;
+            g.DrawString(Updater.Mb(done) + " / " + Updater.Mb(total), Font, Brushes.Silver, 30, 282);
             for (int i = 0; i < 3; i++)
             {
-                g.FillRectangle(i > 0 || state == "ready" ? Brushes.SaddleBrown : Brushes.DimGray, Buttons[i]);
-                g.DrawRectangle(Pens.Goldenrod, Buttons[i]);
-                g.DrawString(Labels[i], text, Brushes.White, Buttons[i], center);
+                g.FillRectangle(i > 0 || state == "ready" ? Brushes.SaddleBrown : Brushes.DimGray, Box(i));
+                g.DrawRectangle(Pens.Goldenrod, Box(i));
+                TextRenderer.DrawText(g, Labels[i], Font, Box(i), Color.White);
             }
         }
 
@@ -80,24 +69,21 @@ namespace MelveNia
         protected override void OnShown(EventArgs e)
         {
             base.OnShown(e);
-            Thread t = new Thread(Work);
-            t.IsBackground = true;
-            t.Start();
+            new Thread(Work) { IsBackground = true }.Start();
         }
 
         protected override void OnMouseClick(MouseEventArgs e)
         {
-            base.OnMouseClick(e);
-            if (Buttons[0].Contains(e.Location) && state == "ready")
+            if (Box(0).Contains(e.Location) && state == "ready")
             {
                 u.Start(Path.Combine(dir, m.Exe), Cfg.LaunchToken);
                 Close();
             }
-            else if (Buttons[1].Contains(e.Location))
+            else if (Box(1).Contains(e.Location))
             {
                 using (SettingsForm f = new SettingsForm(dir, PickSerif())) f.ShowDialog(this);
             }
-            else if (Buttons[2].Contains(e.Location))
+            else if (Box(2).Contains(e.Location))
             {
                 try { System.Diagnostics.Process.Start(Cfg.Site); }
                 catch { }
@@ -108,21 +94,18 @@ namespace MelveNia
         {
             try
             {
-                Manifest mf = u.Fetch();
-                version = mf.Version;
-                u.L("manifest: surum " + mf.Version);
+                m = u.Fetch();
+                version = m.Version;
+                u.L("manifest: surum " + version);
                 string args = "--updated --dir \"" + dir + "\"";
-                if (u.SelfUpdate(mf, args)) { Quit("self-update"); return; }
-                List<Entry> missing = u.Scan(mf);
-                u.L("eksik/farkli: " + missing.Count + " dosya");
+                if (u.SelfUpdate(m, args)) { Quit(); return; }
                 Set("download", "Dosyalar indiriliyor...");
-                u.DownloadAll(missing);
+                u.DownloadAll(u.Scan(m));
                 u.SaveCache();
-                if (u.HandOver(mf, args)) { Quit("devir: " + mf.Launcher); return; }
-                u.ApplyDeletes(mf);
-                u.HideGameFiles(mf);
-                m = mf;
-                Set("ready", mf.Message);
+                if (u.HandOver(m, args)) { Quit(); return; }
+                u.ApplyDeletes(m);
+                u.HideGameFiles(m);
+                Set("ready", m.Message);
             }
             catch (Exception ex)
             {
@@ -131,9 +114,14 @@ namespace MelveNia
             }
         }
 
-        private void Quit(string why)
+        private static Rectangle Box(int i)
         {
-            u.L(why + ", launcher kapaniyor");
+            return new Rectangle(30 + 200 * i, 310, 180, 48);
+        }
+
+        private void Quit()
+        {
+            u.L("yeni launcher baslatildi, kapaniyor");
             BeginInvoke((MethodInvoker)Close);
         }
 

@@ -16,49 +16,45 @@ namespace MelveNia
         public SettingsForm(string dir, string serif)
         {
             cfg = new GameConfig(Path.Combine(dir, "metin2.cfg"));
-            Text = Cfg.Name + " - Ayarlar";
+            Text = "Ayarlar";
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = MinimizeBox = false;
-            StartPosition = FormStartPosition.CenterParent;
             ClientSize = new Size(340, 230);
-            Label head = new Label();
+            StartPosition = FormStartPosition.CenterParent;
+            Control head = Add(new Label(), 12, 10, 316, 34);
+            head.Text = "Oyun Ayarları";
             head.Font = new Font(serif, 16, FontStyle.Bold);
-            head.AutoSize = true;
-            Place(head, "Oyun Ayarları", 12, 10, 316);
             res.DropDownStyle = ComboBoxStyle.DropDownList;
-            res.Items.AddRange(new object[] { "800x600", "1024x768", "1280x720", "1366x768", "1600x900", "1920x1080" });
+            res.Items.AddRange(new object[] { "800x600", "1024x768", "1280x720", "1366x768", "1920x1080" });
             string size = cfg.Get("WIDTH", "1024") + "x" + cfg.Get("HEIGHT", "768");
             if (!res.Items.Contains(size)) res.Items.Add(size);
             res.SelectedItem = size;
-            Row("Çözünürlük", res, 56, 188);
             music.Maximum = 100;
-            music.TickFrequency = 10;
-            music.Value = (int)(double.Parse(cfg.Get("MUSIC_VOLUME", "1"), CultureInfo.InvariantCulture) * 100);
-            Row("Müzik sesi", music, 92, 188);
+            music.Value = Convert.ToInt32(double.Parse(cfg.Get("MUSIC_VOLUME", "1"), CultureInfo.InvariantCulture) * 100);
             shadow.Maximum = 5;
             shadow.Value = int.Parse(cfg.Get("SHADOW_LEVEL", "3"));
-            Row("Gölge seviyesi", shadow, 144, 60);
-            Button save = new Button();
+            string[] names = { "Çözünürlük", "Müzik sesi", "Gölge seviyesi" };
+            Control[] boxes = { res, music, shadow };
+            for (int i = 0; i < 3; i++)
+            {
+                Add(new Label(), 12, 64 + i * 44, 120, 23).Text = names[i];
+                Add(boxes[i], 140, 60 + i * 44, 188, boxes[i].Height);
+            }
+            Button save = new Button(), cancel = new Button();
             save.DialogResult = DialogResult.OK;
-            save.Click += delegate(object s, EventArgs e) { Save(); };
-            AcceptButton = Place(save, "Kaydet", 152, 190, 84);
-            Button cancel = new Button();
+            save.Click += delegate { Save(); };
             cancel.DialogResult = DialogResult.Cancel;
-            CancelButton = Place(cancel, "Vazgeç", 244, 190, 84);
+            Add(save, 152, 190, 84, 26).Text = "Kaydet";
+            Add(cancel, 244, 190, 84, 26).Text = "Vazgeç";
+            AcceptButton = save;
+            CancelButton = cancel;
         }
 
-        private void Row(string label, Control c, int y, int width)
+        private Control Add(Control c, int x, int y, int width, int height)
         {
-            Place(new Label(), label, 12, y + 4, 120);
-            Place(c, c.Text, 140, y, width);
-        }
-
-        private IButtonControl Place(Control c, string text, int x, int y, int width)
-        {
-            c.Text = text;
-            c.SetBounds(x, y, width, c.Height);
+            c.SetBounds(x, y, width, height);
             Controls.Add(c);
-            return c as IButtonControl;
+            return c;
         }
 
         private void Save()

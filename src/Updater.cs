@@ -25,17 +25,19 @@ namespace MelveNia
 
     internal class Updater
     {
-        private readonly string dir, server = Environment.GetEnvironmentVariable("MELVENIA_SERVER") ?? Cfg.Server;
-        // path -> "size|write ticks|sha256"
+        private readonly string dir, hashes, server = Environment.GetEnvironmentVariable("MELVENIA_SERVER") ?? Cfg.Server;
+        // path -> its hashes.txt line: "path<TAB>size|ticks|sha256"
         private readonly Dictionary<string, string> cache = new Dictionary<string, string>();
+        private readonly WebClient web = new WebClient();
         public StreamWriter Log;
         public Action<long, long> Progress;
 
         public Updater(string dir)
         {
             this.dir = dir;
-            if (File.Exists(CacheFile()))
-                foreach (string line in File.ReadAllLines(CacheFile())) cache[line.Split('\t')[0]] = line.Substring(line.IndexOf('\t') + 1);
+            hashes = Path.Combine(DataDir(dir), "hashes.txt");
+            if (File.Exists(hashes))
+                foreach (string line in File.ReadAllLines(hashes)) cache[line.Split('\t')[0]] = line;
         }
 
         public static string DataDir(string dir)
@@ -46,23 +48,18 @@ namespace MelveNia
         public void L(string s)
         {
             if (Log == null) return;
-            Log.WriteLine(DateTime.Now.ToString("HH:mm:ss") + " " + s);
+            Log.WriteLine(s);
             Log.Flush();
         }
 
         public Manifest Fetch()
         {
-            byte[] text, sig;
-            using (WebClient w = new WebClient())
-            {
-                text = w.DownloadData(server + "/manifest.txt");
-                sig = w.DownloadData(server + "/manifest.sig");
-            }
+            byte[] text = web.DownloadData(server + "/manifest.txt");
             using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
             {
                 string key = Environment.GetEnvironmentVariable("MELVENIA_KEY") ?? Cfg.ModulusB64;
                 rsa.ImportParameters(new RSAParameters { Modulus = Convert.FromBase64String(key), Exponent = new byte[] { 1, 0, 1 } });
-                if (!rsa.VerifyData(text, "SHA256", sig)) throw new CryptographicException("Manifest imzasi gecersiz");
+                if (!rsa.VerifyData(text, "SHA256", web.DownloadData(server + "/manifest.sig"))) throw new CryptographicException("Manifest imzasi gecersiz");
             }
             Manifest m = new Manifest();
             foreach (string line in Encoding.UTF8.GetString(text).Split('\n'))
@@ -95,7 +92,7 @@ namespace MelveNia
 
         private string Hash(string path, FileInfo fi)
         {
-            string stamp = fi.Length + "|" + fi.LastWriteTimeUtc.Ticks + "|", c;
+            string stamp = path + "\t" + fi.Length + "|" + fi.LastWriteTimeUtc.Ticks + "|", c;
             if (!cache.TryGetValue(path, out c) || !c.StartsWith(stamp, StringComparison.Ordinal)) cache[path] = c = stamp + Sha(fi.FullName);
             return c.Substring(stamp.Length);
         }
@@ -112,12 +109,11 @@ namespace MelveNia
             }
         }
 
-        // Fetches to a temporary name; only a file with the manifest's hash takes the target's place.
         private void Download(Entry e, string target)
         {
             string tmp = target + ".part";
             Directory.CreateDirectory(Path.GetDirectoryName(target));
-            using (WebClient w = new WebClient()) w.DownloadFile(server + "/files/" + e.Path, tmp);
+            web.DownloadFile(server + "/files/" + e.Path, tmp);
             if (Sha(tmp) != e.Hash)
             {
                 File.Delete(tmp);
@@ -130,9 +126,7 @@ namespace MelveNia
 
         public void SaveCache()
         {
-            List<string> lines = new List<string>();
-            foreach (KeyValuePair<string, string> p in cache) lines.Add(p.Key + "\t" + p.Value);
-            File.WriteAllLines(CacheFile(), lines);
+            File.WriteAllLines(hashes, cache.Values);
         }
 
         public void ApplyDeletes(Manifest m)
@@ -144,8 +138,10 @@ namespace MelveNia
         public void HideGameFiles(Manifest m)
         {
             foreach (Entry e in m.Files)
-                if (e.Path != m.Launcher && e.Path != Cfg.Readme && File.Exists(Local(e.Path)))
-                    File.SetAttributes(Local(e.Path), File.GetAttributes(Local(e.Path)) | FileAttributes.Hidden);
+            {
+                FileInfo fi = new FileInfo(Local(e.Path));
+                if (e.Path != m.Launcher && e.Path != Cfg.Readme && fi.Exists) fi.Attributes |= FileAttributes.Hidden;
+            }
         }
 
         public bool SelfUpdate(Manifest m, string args)
@@ -180,11 +176,6 @@ namespace MelveNia
         private string Local(string path)
         {
             return Path.Combine(dir, path);
-        }
-
-        private string CacheFile()
-        {
-            return Path.Combine(DataDir(dir), "hashes.txt");
         }
 
         private static string Sha(string file)
