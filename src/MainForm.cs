@@ -31,7 +31,7 @@ namespace MelveNia
 
         public static string PickSerif()
         {
-            foreach (string name in new string[] { "Georgia", "Times New Roman", "DejaVu Serif" })
+            foreach (string name in new string[] { "Georgia", "DejaVu Serif" })
                 if (Array.Exists(FontFamily.Families, delegate(FontFamily f) { return f.Name == name; })) return name;
             return FontFamily.GenericSerif.Name;
         }
@@ -80,14 +80,9 @@ namespace MelveNia
                 Close();
             }
             else if (Box(1).Contains(e.Location))
-            {
                 using (SettingsForm f = new SettingsForm(dir, PickSerif())) f.ShowDialog(this);
-            }
             else if (Box(2).Contains(e.Location))
-            {
-                try { System.Diagnostics.Process.Start(Cfg.Site); }
-                catch { }
-            }
+                try { System.Diagnostics.Process.Start(Cfg.Site); } catch { }
         }
 
         private void Work()

@@ -20,7 +20,6 @@ namespace MelveNia
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = MinimizeBox = false;
             ClientSize = new Size(340, 230);
-            StartPosition = FormStartPosition.CenterParent;
             Control head = Add(new Label(), 12, 10, 316, 34);
             head.Text = "Oyun Ayarları";
             head.Font = new Font(serif, 16, FontStyle.Bold);
@@ -59,7 +58,7 @@ namespace MelveNia
 
         private void Save()
         {
-            string[] size = ((string)res.SelectedItem).Split('x');
+            string[] size = res.Text.Split('x');
             cfg.Set("WIDTH", size[0]);
             cfg.Set("HEIGHT", size[1]);
             cfg.Set("MUSIC_VOLUME", (music.Value / 100.0).ToString("0.###", CultureInfo.InvariantCulture));

@@ -80,14 +80,12 @@ namespace MelveNia
 
         public List<Entry> Scan(Manifest m)
         {
-            List<Entry> missing = new List<Entry>();
-            foreach (Entry e in m.Files)
+            return m.Files.FindAll(delegate(Entry e)
             {
                 FileInfo fi = new FileInfo(Local(e.Path));
                 e.Kind = !fi.Exists ? "eksik" : fi.Length != e.Size || Hash(e.Path, fi) != e.Hash ? "farkli" : null;
-                if (e.Kind != null) missing.Add(e);
-            }
-            return missing;
+                return e.Kind != null;
+            });
         }
 
         private string Hash(string path, FileInfo fi)

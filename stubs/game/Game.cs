@@ -1,4 +1,4 @@
-// Stand-in for the game client: records its arguments in its working directory and exits.
+// Stand-in for the game client: records its arguments.
 using System.IO;
 
 namespace MelveNia
