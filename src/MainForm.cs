@@ -82,7 +82,7 @@ namespace MelveNia
             else if (Box(1).Contains(e.Location))
                 using (SettingsForm f = new SettingsForm(dir, PickSerif())) f.ShowDialog(this);
             else if (Box(2).Contains(e.Location))
-                try { System.Diagnostics.Process.Start(Cfg.Site); } catch { }
+                try { System.Diagnostics.Process.Start(u.Site); } catch { }
         }
 
         private void Work()
@@ -116,7 +116,7 @@ namespace MelveNia
 
         private void Quit()
         {
-            u.L("yeni launcher baslatildi, kapaniyor");
+            u.L("yeni launcher, kapaniyor");
             BeginInvoke((MethodInvoker)Close);
         }
 

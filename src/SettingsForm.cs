@@ -29,6 +29,7 @@ namespace MelveNia
             if (!res.Items.Contains(size)) res.Items.Add(size);
             res.SelectedItem = size;
             music.Maximum = 100;
+            music.TickFrequency = 10;
             music.Value = Convert.ToInt32(double.Parse(cfg.Get("MUSIC_VOLUME", "1"), CultureInfo.InvariantCulture) * 100);
             shadow.Maximum = 5;
             shadow.Value = int.Parse(cfg.Get("SHADOW_LEVEL", "3"));

@@ -26,15 +26,17 @@ namespace MelveNia
     internal class Updater
     {
         private readonly string dir, hashes, server = Environment.GetEnvironmentVariable("MELVENIA_SERVER") ?? Cfg.Server;
-        // path -> its hashes.txt line: "path<TAB>size|ticks|sha256"
+        // path -> "path<TAB>size|ticks|sha256", as in hashes.txt
         private readonly Dictionary<string, string> cache = new Dictionary<string, string>();
         private readonly WebClient web = new WebClient();
+        public readonly string Site;
         public StreamWriter Log;
         public Action<long, long> Progress;
 
         public Updater(string dir)
         {
             this.dir = dir;
+            Site = server == Cfg.Server ? Cfg.Site : server + "/";
             hashes = Path.Combine(DataDir(dir), "hashes.txt");
             if (File.Exists(hashes))
                 foreach (string line in File.ReadAllLines(hashes)) cache[line.Split('\t')[0]] = line;
