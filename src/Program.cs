@@ -205,10 +205,9 @@ namespace MelveNia
         {
             using (MainForm f = new MainForm(dir, new Updater(dir)))
             {
-                Size size = f.ClientSize;
                 // Bitmap size is taken before SetDemo, so the image uses the form's initial client
                 // size.
-                using (Bitmap bmp = new Bitmap(size.Width, f.ClientSize.Height))
+                using (Bitmap bmp = new Bitmap(f.ClientSize.Width, f.ClientSize.Height))
                 {
                     f.SetDemo(state);
                     using (Graphics g = Graphics.FromImage(bmp)) f.PaintAll(g);
