@@ -85,7 +85,7 @@ namespace MelveNia
                 {
                     Updater u = new Updater(dir);
                     u.Log = log;
-                    u.L("TORVILIO MT2 Launcher 1.2 · " + dir);
+                    u.L(Cfg.Name + " Launcher " + Cfg.Version + " · " + dir);
                     Application.Run(new MainForm(dir, u));
                 }
             }
