@@ -91,7 +91,7 @@ namespace MelveNia
             {
                 m = u.Fetch();
                 version = m.Version;
-                u.L("manifest: surum " + version);
+                u.LogLine("manifest: surum " + version);
                 string args = "--updated --dir \"" + dir + "\"";
                 if (u.SelfUpdate(m, args)) { Quit(); return; }
                 Set("download", "Dosyalar indiriliyor...");
@@ -104,7 +104,7 @@ namespace MelveNia
             }
             catch (Exception ex)
             {
-                u.L("HATA " + ex);
+                u.LogLine("HATA " + ex);
                 Set("error", "Hata: " + ex.Message);
             }
         }
@@ -116,7 +116,7 @@ namespace MelveNia
 
         private void Quit()
         {
-            u.L("yeni launcher, kapaniyor");
+            u.LogLine("yeni launcher, kapaniyor");
             BeginInvoke((MethodInvoker)Close);
         }
 
@@ -124,7 +124,7 @@ namespace MelveNia
         {
             state = s;
             status = line;
-            u.L("durum: " + s);
+            u.LogLine("durum: " + s);
             Redraw();
         }
 

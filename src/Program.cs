@@ -85,7 +85,7 @@ namespace MelveNia
                 {
                     Updater u = new Updater(dir);
                     u.Log = log;
-                    u.L(Cfg.Name + " Launcher " + Cfg.Version + " · " + dir);
+                    u.LogLine(Cfg.Name + " Launcher " + Cfg.Version + " · " + dir);
                     Application.Run(new MainForm(dir, u));
                 }
             }

@@ -47,7 +47,7 @@ namespace MelveNia
             return Directory.CreateDirectory(Path.Combine(dir, ".launcher")).FullName;
         }
 
-        public void L(string s)
+        public void LogLine(string s)
         {
             if (Log == null) return;
             Log.WriteLine(s);
@@ -121,7 +121,7 @@ namespace MelveNia
             }
             File.Delete(target);
             File.Move(tmp, target);
-            L("indirildi: " + e.Path);
+            LogLine("indirildi: " + e.Path);
         }
 
         public void SaveCache()
